@@ -10,8 +10,6 @@ using System.Text.Json.Nodes;
 
 namespace DiscordBypass.Core;
 
-public enum TunnelMode { TunOnly, Both }
-
 public static class ConfigTemplates
 {
     public static string Generate(ConnectionProfile profile, bool tun, RuleSet rules, string userData, int port, string healthKey, string log)
