@@ -20,10 +20,7 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using WinForms = System.Windows.Forms;
 using DiscordBypass.Core;
-using DiscordBypass.DiscordIntegration;
-using DiscordBypass.Resilience;
 using DiscordBypass.Services;
-using DiscordBypass.Tun;
 using DiscordBypass.Appearance;
 using DiscordBypass.ViewModels;
 
@@ -35,8 +32,8 @@ public partial class MainWindow : Window
     private readonly AppearanceManager appearance;
     private readonly WinForms.NotifyIcon tray;
     /// <summary>
-    /// Diagnosing and Recovering share the connecting icon, so six states map to four distinct Icon
-    /// objects.
+    /// Starting, Reconnecting and Stopping share the connecting icon, so six states map to four
+    /// distinct Icon objects.
     /// </summary>
     private readonly Dictionary<TunnelState, Icon> stateIcons;
     private readonly bool preview;
@@ -83,10 +80,10 @@ public partial class MainWindow : Window
         var error = LoadIcon("tray_error.ico");
         stateIcons = new Dictionary<TunnelState, Icon>
         {
-            [TunnelState.Active] = active,
-            [TunnelState.Connecting] = connecting,
-            [TunnelState.Diagnosing] = connecting,
-            [TunnelState.Recovering] = connecting,
+            [TunnelState.Connected] = active,
+            [TunnelState.Starting] = connecting,
+            [TunnelState.Reconnecting] = connecting,
+            [TunnelState.Stopping] = connecting,
             [TunnelState.Stopped] = passive,
             [TunnelState.Error] = error
         };
@@ -220,6 +217,11 @@ public partial class MainWindow : Window
     }
 
     private void SaveClicked(object sender, RoutedEventArgs e) => model.SaveCommand.Execute(null);
+
+    /// <summary>
+    /// A PasswordBox cannot be bound, so the key typed into it reaches the model here.
+    /// </summary>
+    private void KeyChanged(object sender, RoutedEventArgs e) => model.NewKey = ((PasswordBox)sender).Password;
 
     private void DisposePresentation()
     {

@@ -30,6 +30,10 @@ public sealed class Strings : INotifyPropertyChanged
     /// </summary>
     public static Strings Current { get; } = new();
     private readonly Dictionary<string, string> baseline;
+    /// <summary>
+    /// The base pack's keys and Turkish texts, for the language check.
+    /// </summary>
+    internal IReadOnlyDictionary<string, string> Baseline => baseline;
     private Dictionary<string, string> active = new();
     public event PropertyChangedEventHandler? PropertyChanged;
     public event Action? Changed;

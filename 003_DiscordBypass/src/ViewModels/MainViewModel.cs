@@ -389,8 +389,16 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
     private Task SaveAsync()
     {
+        // The form's profile is stored encrypted first; an empty NewKey keeps the saved key. A
+        // profile that fails validation stops the save before anything is written.
+        var value = new ConnectionProfile(ProfileName, Server, int.TryParse(Port, out var number) ? number : 0,
+            NewKey.Length > 0 ? NewKey : profile?.Key!, string.IsNullOrWhiteSpace(PanelUrl) ? null : PanelUrl);
+        profiles.Save(value);
+        profile = value;
+        FillProfile(value);
+        NewKey = "";
         // Preferences are written before auto-start is applied, so the exception below reports a
-        // partial success. The profile itself is not saved here.
+        // partial success.
         preferences.Save(new UserSettings(AutoConnect, CloseToTray, IsTun ? "Tun" : "Proxy"));
         if (!AutoStartHelper.SetAutoStart(AutoStart))
             throw new IOException("Ayarlar kaydedildi; Windows otomatik başlatma ayarı uygulanamadı.");
