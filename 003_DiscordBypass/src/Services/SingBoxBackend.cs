@@ -28,6 +28,11 @@ public sealed class SingBoxBackend(AppPaths paths, ConfigRepository config, Prox
     private Process? engine;
     private HttpClient? probe;
 
+    /// <summary>
+    /// The Proxy mode's engine config; it holds the key, so Stop deletes it once the engine ended.
+    /// </summary>
+    private string SessionFile => Path.Combine(paths.DataDirectory, "proxy-session.json");
+
     public async Task StartAsync(TunnelMode mode, CancellationToken token)
     {
         var profile = new ProfileStore(paths).Load() ?? throw new InvalidOperationException("Önce Ayarlar bölümünden profil ekleyin.");
@@ -39,15 +44,17 @@ public sealed class SingBoxBackend(AppPaths paths, ConfigRepository config, Prox
             { Timeout = TimeSpan.FromSeconds(10) };
         if (mode == TunnelMode.Tun)
         {
-            broker = new TunBrokerClient(paths);
-            await broker.SendAsync(new BrokerRequest("start", profile, rules?.ToJson()!, port, key, userData), token);
+            // A refused start closes the pipe at once, which also ends the service's session.
+            var client = new TunBrokerClient(paths);
+            try { await client.SendAsync(new BrokerRequest("start", profile, rules?.ToJson()!, port, key, userData), token); }
+            catch { client.Dispose(); throw; }
+            broker = client;
             return;
         }
-        var file = Path.Combine(paths.DataDirectory, "proxy-session.json");
-        AtomicFile.Write(file, ConfigTemplates.Generate(profile, false, rules!, userData, port, key, Path.Combine(paths.DataDirectory, "engine.log")));
+        AtomicFile.Write(SessionFile, ConfigTemplates.Generate(profile, false, rules!, userData, port, key, Path.Combine(paths.DataDirectory, "engine.log")));
         job = new ProcessJob();
         var info = new ProcessStartInfo(paths.Engine) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = paths.InstallDirectory };
-        info.ArgumentList.Add("run"); info.ArgumentList.Add("-c"); info.ArgumentList.Add(file);
+        info.ArgumentList.Add("run"); info.ArgumentList.Add("-c"); info.ArgumentList.Add(SessionFile);
         engine = Process.Start(info) ?? throw new IOException("sing-box başlatılamadı.");
         job.Assign(engine);
         proxy.Apply();
@@ -98,6 +105,7 @@ public sealed class SingBoxBackend(AppPaths paths, ConfigRepository config, Prox
             }
             finally { process.Dispose(); }
         }
+        File.Delete(SessionFile);
         proxy.Recover();
     }
 
