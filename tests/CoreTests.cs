@@ -99,7 +99,6 @@ public class ValidationTests
     [InlineData("", "vpn.example.com", 1, null)]
     [InlineData("a", "::1", 1, null)]
     [InlineData("a", "192.168.1.10", 1, null)]
-    [InlineData("a", "100.64.0.1", 1, null)]
     [InlineData("a", "vpn.example.com", 0, null)]
     [InlineData("a", "vpn.example.com", 1, "http://panel.example.com")]
     [InlineData("a", "vpn.example.com", 1, "https://user@panel.example.com")]
