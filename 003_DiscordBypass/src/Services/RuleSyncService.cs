@@ -21,7 +21,6 @@ public sealed class RuleSyncService(ConfigRepository config)
     {
         using var response = await Http.GetAsync(address, HttpCompletionOption.ResponseHeadersRead, token);
         if (!response.IsSuccessStatusCode) throw new IOException("Panel kuralları gönderemedi.");
-        if (response.Content.Headers.ContentLength > RuleSet.MaxBytes) throw new FormatException("Kural yanıtı çok büyük.");
         await using var stream = await response.Content.ReadAsStreamAsync(token);
         var body = new MemoryStream();
         var buffer = new byte[8192];

@@ -91,7 +91,7 @@ public sealed class SingBoxBackend(AppPaths paths, ConfigRepository config, Prox
                 using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
                 await client.SendAsync(new BrokerRequest("stop"), timeout.Token);
             }
-            catch (Exception ex) when (ex is IOException or OperationCanceledException or TimeoutException) { }
+            catch (Exception ex) when (ex is IOException or OperationCanceledException) { }
             finally { client.Dispose(); }
         }
         job?.Dispose(); job = null;
