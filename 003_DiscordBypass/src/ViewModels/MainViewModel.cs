@@ -560,7 +560,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     {
         if (string.IsNullOrEmpty(profile?.PanelUrl)) throw new InvalidOperationException("Önce HTTPS panel adresini kaydedin.");
         // The shell opens the saved panel URL with the default handler.
-        Process.Start(new ProcessStartInfo(profile.PanelUrl) { UseShellExecute = true }); return Task.CompletedTask;
+        Process.Start(new ProcessStartInfo(profile.PanelUrl) { UseShellExecute = true })?.Dispose(); return Task.CompletedTask;
     }
 
     private Task ExportAsync()
