@@ -89,7 +89,6 @@ public partial class App : Application
             }
             catch (Exception ex)
             {
-                // A folder that cannot be written loses the error text but keeps the exit code.
                 try { File.WriteAllText(Path.Combine(e.Args[1], "render-error.txt"), ex.ToString()); } catch { }
                 // Exit code 3 means rendering failed, with the full exception written to
                 // render-error.txt when the folder can be written.
