@@ -112,6 +112,8 @@ public class AppTests
         var refused = await Assert.ThrowsAsync<IOException>(() => client.SendAsync(new BrokerRequest("status"), default));
         Assert.Equal("TUN isteği reddedildi veya servis bağlantısı kapandı.", refused.Message);
         await serving;
+        // Run from a checkout, the install folder is the checkout's root, so the file goes again.
+        File.Delete(service);
     }
 
     [Fact]
