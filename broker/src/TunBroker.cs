@@ -62,29 +62,29 @@ internal sealed class TunBroker
 
         while (!token.IsCancellationRequested)
         {
-            var sddl = new PipeSecurity();
+            var pipeSecurity = new PipeSecurity();
             // Inheritance is blocked and inherited rules are not copied, so only the three rules
             // below apply to the pipe.
-            sddl.SetAccessRuleProtection(true, false);
-            sddl.SetOwner(
+            pipeSecurity.SetAccessRuleProtection(true, false);
+            pipeSecurity.SetOwner(
                 new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null));
             // A Deny rule takes precedence over the Allow rules, so network logons are refused
             // even though they are also authenticated users.
-            sddl.AddAccessRule(new PipeAccessRule(
+            pipeSecurity.AddAccessRule(new PipeAccessRule(
                 new SecurityIdentifier(WellKnownSidType.NetworkSid, null),
                 PipeAccessRights.FullControl, AccessControlType.Deny));
-            sddl.AddAccessRule(new PipeAccessRule(
+            pipeSecurity.AddAccessRule(new PipeAccessRule(
                 new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
                 PipeAccessRights.FullControl, AccessControlType.Allow));
-            sddl.AddAccessRule(new PipeAccessRule(
+            pipeSecurity.AddAccessRule(new PipeAccessRule(
                 new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
                 PipeAccessRights.ReadWrite, AccessControlType.Allow));
             // With one instance and FirstPipeInstance, creation fails if another process already
             // owns this pipe name.
             using var pipe = NamedPipeServerStreamAcl.Create(
-                "DiscordBypass.Tun.v2", PipeDirection.InOut, 1,
+                BrokerProtocol.PipeName, PipeDirection.InOut, 1,
                 PipeTransmissionMode.Byte,
-                PipeOptions.Asynchronous | PipeOptions.FirstPipeInstance, 4096, 4096, sddl);
+                PipeOptions.Asynchronous | PipeOptions.FirstPipeInstance, 4096, 4096, pipeSecurity);
             try
             {
                 try
