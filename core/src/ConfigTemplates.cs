@@ -15,15 +15,15 @@ public static class ConfigTemplates
     public static string Generate(ConnectionProfile profile, bool tun, RuleSet rules, string userData, int port, string healthKey, string log)
     {
         profile.Validate();
-        using var s = typeof(ConfigTemplates).Assembly.GetManifestResourceStream(tun ? "tun-template" : "proxy-template")!;
-        using var reader = new StreamReader(s, Encoding.UTF8);
-        var cfg = JsonNode.Parse(reader.ReadToEnd())!;
-        var outbound = cfg["outbounds"]![0]!;
+        using var stream = typeof(ConfigTemplates).Assembly.GetManifestResourceStream(tun ? "tun-template" : "proxy-template")!;
+        using var reader = new StreamReader(stream, Encoding.UTF8);
+        var config = JsonNode.Parse(reader.ReadToEnd())!;
+        var outbound = config["outbounds"]![0]!;
         outbound["server"] = profile.Server;
         outbound["server_port"] = profile.Port;
         outbound["password"] = profile.Key;
         // userData is passed as Build's localAppData parameter, so the updater paths are built
         // under that directory.
-        return ConfigBuilder.Build(cfg.ToJsonString(null), rules, userData, port, healthKey, log);
+        return ConfigBuilder.Build(config.ToJsonString(null), rules, userData, port, healthKey, log);
     }
 }
