@@ -76,15 +76,15 @@ public partial class App : Application
                 LanguageChecks.Run(e.Args[1]);
                 // The second argument builds the window in preview mode: the tray icon stays
                 // hidden and the tunnel is never started.
-                var w = new MainWindow(false, true);
+                var window = new MainWindow(false, true);
                 foreach (var theme in new[] { "Light", "Dark" })
                 for (var page = 0; page < 3; page++)
-                    w.RenderPreview(theme, "tr-TR", page, Path.Combine(e.Args[1], $"{theme}-{page}.png"));
+                    window.RenderPreview(theme, "tr-TR", page, Path.Combine(e.Args[1], $"{theme}-{page}.png"));
 
-                w.RenderPreview("Dark", "en-US", 0, Path.Combine(e.Args[1], "English.png"), 760, 560);
+                window.RenderPreview("Dark", "en-US", 0, Path.Combine(e.Args[1], "English.png"), 760, 560);
                 // Shuts the model down and disposes the tray resources before exit code 0 reports
                 // that all seven images were written.
-                await w.FinishPreview();
+                await window.FinishPreview();
                 Shutdown(0);
             }
             catch (Exception ex)

@@ -32,8 +32,8 @@ namespace DiscordBypass
                 {
                     // The quotes keep a path that contains spaces as one program path, and
                     // "--minimized" is one of the flags App accepts.
-                    string tunCommand = "\"" + Environment.ProcessPath + "\" --minimized";
-                    key.SetValue(ValueName, tunCommand, RegistryValueKind.String);
+                    string command = "\"" + Environment.ProcessPath + "\" --minimized";
+                    key.SetValue(ValueName, command, RegistryValueKind.String);
                 }
                 else
                 {

@@ -153,8 +153,8 @@ public partial class MainWindow : Window
     {
         // A load warning key replaces the normal line; otherwise a theme of "Dark" is looked up as
         // "theme.dark".
-        AppearanceStatus.Text = Strings.Current.LoadWarning is { } e
-            ? Strings.Current[e]
+        AppearanceStatus.Text = Strings.Current.LoadWarning is { } warning
+            ? Strings.Current[warning]
             : $"{Strings.Current["appearance.current"]}: {Strings.Current[$"theme.{appearance.Preferences.Theme.ToLowerInvariant()}"]}";
     }
 

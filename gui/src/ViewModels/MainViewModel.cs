@@ -76,7 +76,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     /// </summary>
     private string statusTitle = "Bağlanmaya hazır";
     private string detail = "Sunucu profilini ekleyin ve bağlantıyı başlatın.";
-    private string button = "Bağlan";
+    private string toggleLabel = "Bağlan";
     private string latency = "—";
     private string message = "Hazır.";
     private string name = "TR VPS";
@@ -129,8 +129,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
     public string ToggleLabel
     {
-        get => Strings.Current.Translate(button);
-        private set => Set(ref button, value);
+        get => Strings.Current.Translate(toggleLabel);
+        private set => Set(ref toggleLabel, value);
     }
     public string Latency
     {
@@ -309,9 +309,9 @@ public sealed class MainViewModel : INotifyPropertyChanged
     }
 
 
-    private void Apply(TunnelStatus state)
+    private void Apply(TunnelStatus status)
     {
-        StatusTitle = state.State switch
+        StatusTitle = status.State switch
         {
             TunnelState.Connected => "Bağlantın hazır",
             TunnelState.Starting => "Bağlantı kuruluyor",
@@ -320,7 +320,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
             TunnelState.Error => "Bağlantı doğrulanamadı",
             _ => "Bağlanmaya hazır"
         };
-        Detail = state.State switch
+        Detail = status.State switch
         {
             TunnelState.Connected => "connection.activeHint",
             TunnelState.Starting => "connection.startingHint",
@@ -332,19 +332,19 @@ public sealed class MainViewModel : INotifyPropertyChanged
         // For errors, cleanup-failure messages, found by their Turkish prefixes, map to the
         // cleanup hint. A message that is a translation key is shown as is, and anything else
         // falls back to the detail key just set above.
-        Message = state.State == TunnelState.Error
-            ? state.Message.StartsWith("Tünel temizliği başarısız:") || state.Message.StartsWith("Temizleme hatası:") ? "connection.cleanupHint" : Strings.Current.HasTranslation(state.Message) ? state.Message : detail
+        Message = status.State == TunnelState.Error
+            ? status.Message.StartsWith("Tünel temizliği başarısız:") || status.Message.StartsWith("Temizleme hatası:") ? "connection.cleanupHint" : Strings.Current.HasTranslation(status.Message) ? status.Message : detail
             : detail;
-        ToggleLabel = state.State is TunnelState.Starting or TunnelState.Reconnecting ? "İptal et" : state.State == TunnelState.Connected ? "Bağlantıyı kes" : "Bağlan";
+        ToggleLabel = status.State is TunnelState.Starting or TunnelState.Reconnecting ? "İptal et" : status.State == TunnelState.Connected ? "Bağlantıyı kes" : "Bağlan";
         // Profile fields can only be edited when no tunnel is running or pending.
-        CanEdit = state.State is TunnelState.Stopped or TunnelState.Error;
+        CanEdit = status.State is TunnelState.Stopped or TunnelState.Error;
         Changed(nameof(StateLabel));
         Changed(nameof(CanToggle));
         Changed(nameof(ConnectionModeLabel));
         Changed(nameof(StatusColor));
         Changed(nameof(IsConnected));
         Changed(nameof(ModeSummary));
-        StatusChanged?.Invoke(state);
+        StatusChanged?.Invoke(status);
     }
 
 
@@ -382,7 +382,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         foreach (var argument in DiscordLaunchArguments.For(tunnel.Status.Mode))
             info.ArgumentList.Add(argument);
         // The returned process handle is disposed at once, and the launched program keeps running.
-        using var __ = Process.Start(info);
+        using var process = Process.Start(info);
         Message = "Discord açma isteği gönderildi; mevcut oturum korunur.";
     }
 
@@ -425,10 +425,10 @@ public sealed class MainViewModel : INotifyPropertyChanged
                 UpdateStatus = $"Yeni sürüm bulundu (v{update.Version}). İndiriliyor...";
                 IsUpdating = true;
 
-                var installerPath = await updater.DownloadUpdateAsync(update, pct =>
+                var installerPath = await updater.DownloadUpdateAsync(update, percent =>
                 {
                     // Progress can arrive off the UI thread, so each update is dispatched.
-                    dispatch(() => UpdateStatus = $"v{update.Version} indiriliyor... %{pct}");
+                    dispatch(() => UpdateStatus = $"v{update.Version} indiriliyor... %{percent}");
                 }, shutdown.Token);
 
                 UpdateStatus = $"v{update.Version} kuruluyor, uygulama yeniden başlatılacak...";
