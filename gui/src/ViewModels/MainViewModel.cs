@@ -382,7 +382,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         foreach (var argument in DiscordLaunchArguments.For(tunnel.Status.Mode))
             info.ArgumentList.Add(argument);
         // The returned process handle is disposed at once, and the launched program keeps running.
-        using var process = Process.Start(info);
+        Process.Start(info)?.Dispose();
         Message = "Discord açma isteği gönderildi; mevcut oturum korunur.";
     }
 
